@@ -92,7 +92,7 @@ namespace Example
                     Input.SetKey(bound, words[0] == "hold");
                     break;
                 case "mouse":
-                    Input.MoveMouse(new Vector2(Number(words[1]), Number(words[2])));
+                    Input.MoveMouse(new Vector3(Number(words[1]), Number(words[2]), 0f));
                     break;
                 case "scroll":
                     Input.TurnWheel(Number(words[1]));

@@ -70,7 +70,7 @@ public class Player : MonoBehaviour
 
     public string GetPlayerName() => m_name;
 
-    public bool TakeInput() => !TextInput.IsVisible();
+    public bool TakeInput() => true;
 }
 
 // A ward: only the player who placed it may build or write inside its radius.
@@ -100,12 +100,11 @@ public class GameCamera : MonoBehaviour
         UpdateMouseCapture();
     }
 
-    // The pointer is locked and hidden for mouse look, and freed while the game's text box is open.
+    // The pointer is locked and hidden for mouse look.
     private void UpdateMouseCapture()
     {
-        bool free = TextInput.IsVisible();
-        Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
-        Cursor.visible = free;
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = false;
     }
 }
 
@@ -124,7 +123,7 @@ public class ZInput
 
     public static bool GetButtonDown(string name) => TryGetBinding(name, out KeyCode key) && Input.GetKeyDown(key);
 
-    public static Vector2 GetMouseDelta() => new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
+    public static Vector2 GetMouseDelta() => new Vector2(Input.mousePositionDelta.x, Input.mousePositionDelta.y);
 
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 }

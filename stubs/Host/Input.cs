@@ -18,23 +18,14 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> PressedOn = new Dictionary<KeyCode, int>();
-        private static Vector2 _mouse;
+        private static Vector3 _mouse;
         private static Vector2 _wheel;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => PressedOn.TryGetValue(key, out int frame) && frame == Time.frameCount;
 
-        public static float GetAxis(string axisName)
-        {
-            switch (axisName)
-            {
-                case "Mouse X": return _mouse.x;
-                case "Mouse Y": return _mouse.y;
-                case "Mouse ScrollWheel": return _wheel.y;
-                default: return 0f;
-            }
-        }
+        public static Vector3 mousePositionDelta => _mouse;
 
         public static Vector2 mouseScrollDelta => _wheel;
 
@@ -46,7 +37,7 @@ namespace UnityEngine
             else if (!down) Held.Remove(key);
         }
 
-        public static void MoveMouse(Vector2 perFrame) => _mouse = perFrame;
+        public static void MoveMouse(Vector3 perFrame) => _mouse = perFrame;
 
         public static void TurnWheel(float perFrame) => _wheel = new Vector2(0f, perFrame);
     }
