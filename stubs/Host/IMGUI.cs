@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseDrag, KeyDown, Repaint, Layout, Used }
 
     public class Event
     {
@@ -28,8 +28,8 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperCenter, MiddleCenter }
+    public enum FontStyle { Normal, Bold, Italic }
     public enum TextClipping { Overflow, Clip }
 
     public class GUIStyleState
