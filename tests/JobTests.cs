@@ -98,7 +98,7 @@ namespace Signwright.Tests
         [Fact]
         public void Label_shows_the_draft_while_editing_and_is_repaired_from_the_store()
         {
-            World w = Fresh("a\\nb");
+            Fresh("a\\nb");
             Assert.Equal("a\nb", Label);
 
             Play("use", "type sign-line draft");
@@ -130,7 +130,7 @@ namespace Signwright.Tests
         [Fact]
         public void The_pads_cancel_buttons_close_the_editor()
         {
-            World w = Fresh();
+            Fresh();
             Play("use", "hold JoyButtonB");
             Assert.False(SignEditor.Blocking);
             Play("release JoyButtonB", "use", "pad east");
