@@ -63,7 +63,7 @@ namespace Signwright.Tests
             Assert.Equal(900, zdo.GetString("note").Length);
 
             TextInput.instance.RequestText(w.Sign, "$piece_sign_input", 50);
-            w.Run("vanilla " + new string('c', 450));
+            Command("vanilla " + new string('c', 450));
             Assert.Equal(new string('c', 400), Stored);
         }
 
@@ -71,25 +71,25 @@ namespace Signwright.Tests
         public void Use_opens_the_editor_but_not_on_hold_nor_in_anothers_ward_and_the_setting_gives_the_games_box()
         {
             World w = Fresh("old");
-            Assert.Equal("False", w.Run("use hold"));
+            Assert.Equal("False", Command("use hold"));
             Assert.False(SignEditor.Blocking);
 
-            w.Run("ward on");
-            Assert.Equal("False", w.Run("use"));
+            Command("ward on");
+            Assert.Equal("False", Command("use"));
             Assert.False(SignEditor.Blocking || TextInput.IsVisible());
-            w.Run("ward off");
+            Command("ward off");
 
-            Assert.Equal("True", w.Run("use"));
+            Assert.Equal("True", Command("use"));
             Assert.True(SignEditor.IsEditing(w.Sign));
             Fresh("old");
 
             Plugin.ReplaceEditor.Value = false;
             try
             {
-                Assert.Equal("True", w.Run("use"));
+                Assert.Equal("True", Command("use"));
                 Assert.False(SignEditor.Blocking);
                 Assert.True(TextInput.IsVisible());
-                w.Run("vanilla new");
+                Command("vanilla new");
                 Assert.Equal("new", Stored);
             }
             finally { Plugin.ReplaceEditor.Value = true; }
@@ -109,7 +109,7 @@ namespace Signwright.Tests
         [Fact]
         public void While_open_the_game_reads_no_input_and_the_pointer_is_free()
         {
-            World w = Fresh();
+            Fresh();
             Play("use", "hold Jump", "hold A", "mouse 5 5", "scroll 2");
             try
             {
@@ -118,7 +118,7 @@ namespace Signwright.Tests
                 Assert.True(TextInput.IsVisible());
                 Assert.Equal((CursorLockMode.None, true), (Cursor.lockState, Cursor.visible));
 
-                w.Run("key Escape");
+                Command("key Escape");
                 Assert.True(ZInput.GetButton("Jump") && Input.GetKey(KeyCode.A) && Player.m_localPlayer.TakeInput());
                 Assert.Equal(5f, ZInput.GetMouseDelta().x);
                 Assert.Equal(2f, ZInput.GetMouseScrollWheel());
@@ -205,7 +205,7 @@ namespace Signwright.Tests
         [Fact]
         public void Stamps_replace_an_empty_sign_at_once_and_any_other_only_when_confirmed()
         {
-            World w = Fresh();
+            Fresh();
             Play("use", "click Stamps", "click Coal");
             Assert.Equal("<#bbb>🔥 Coal", Label);
 
@@ -215,22 +215,22 @@ namespace Signwright.Tests
             Assert.DoesNotContain("Replace this whole sign", Drawn);
             Assert.True(SignEditor.Blocking);
 
-            w.Run("click Arms");
+            Command("click Arms");
             Assert.Contains("Replace this whole sign with the Arms stamp?", Drawn);
-            w.Run("click Replace sign");
+            Command("click Replace sign");
             Assert.Equal("<#899>⚔ Arms", Label);
         }
 
         [Fact]
         public void Runes_carve_the_part_and_add_the_players_name()
         {
-            World w = Fresh();
+            Fresh();
             Play("use", "click Runes", "type rune-input Thor 1", "click Carve");
             Assert.Equal("ᚦᛟᚱ 1", Label);
             Play("type rune-input !!", "click Carve");
             Assert.Contains("Type letters to carve. th is one rune.", Drawn);
 
-            w.Run("click Add my character's name on a new line");
+            Command("click Add my character's name on a new line");
             Assert.Equal("ᚦᛟᚱ 1\n<#fec><size=4><i>Ragnar", Label);
             Play("player none", "click Add my character's name on a new line");
             Assert.Contains("Enter the world first.", Drawn);
@@ -252,11 +252,11 @@ namespace Signwright.Tests
         [Fact]
         public void Counter_counts_against_the_limit_and_greys_Save_over_it()
         {
-            World w = Fresh("keep");
+            Fresh("keep");
             Play("use", "type sign-line ");
             Assert.Contains("0 / 400 characters", Drawn);
 
-            w.Run("type sign-line " + new string('a', 51));
+            Command("type sign-line " + new string('a', 51));
             Assert.Contains("51 / 400 characters  [Undo]  [Redo]\nOver 50 characters: only players with Signwright see all of it.", Drawn);
 
             Play("type sign-line " + new string('a', 401), "click Save");
