@@ -311,8 +311,8 @@ namespace Signwright
                 }
                 else if (key == "size")
                 {
-                    // Unitless only; percentages are left as written.
-                    if (val.EndsWith("%") || !int.TryParse(rawVal, NumberStyles.Integer,
+                    // Unitless and unsigned only; percentages and relative sizes are left as written.
+                    if (val.EndsWith("%") || !int.TryParse(rawVal, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite,
                             CultureInfo.InvariantCulture, out int s))
                     { literal = tag; return style; }
                     r.Size = s;
@@ -324,11 +324,11 @@ namespace Signwright
                 }
                 else if (key == "voffset" || key == "cspace" || key == "rotate" || key == "alpha")
                 {
-                    // Unit suffixes and a leading # are dropped before parsing.
-                    string num = val.Replace("em", "").Replace("px", "").TrimStart('#');
+                    // A px suffix and a leading # are dropped before parsing; alpha takes two hex digits.
+                    string num = val.Replace("px", "").TrimStart('#');
                     if (key == "alpha")
                     {
-                        if (!ParseHex(num, out int a, out int unused1, out int unused2, out int unused3))
+                        if (num.Length != 2 || !int.TryParse(num, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int a))
                         { literal = tag; return style; }
                         r.Alpha = a;
                     }

@@ -341,9 +341,10 @@ namespace Signwright
 
                     case "size":
                     {
-                        // Numeric only, so the stored size is the drawn size.
+                        // Unsigned numbers only, so the stored size is the drawn size; a relative
+                        // +n or -n stays as text.
                         int pt;
-                        if (v.EndsWith("%") || !int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out pt))
+                        if (v.EndsWith("%") || !int.TryParse(raw, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out pt))
                         { literal = tag; return style; }
                         next.Size = pt;
                         break;
@@ -365,14 +366,14 @@ namespace Signwright
                     case "cspace":
                     case "rotate":
                     {
-                        // Units are stripped; what is left must be an integer,
-                        // or hex for alpha, or the tag stays literal text.
-                        string q = v.Replace("em", "").Replace("px", "").TrimStart('#');
+                        // A px unit is stripped; what is left must be an integer,
+                        // or two hex digits for alpha, or the tag stays literal text.
+                        string q = v.Replace("px", "").TrimStart('#');
                         if (name == "alpha")
                         {
-                            int R, G, B, A;
-                            if (!ParseHex(q, out R, out G, out B, out A)) { literal = tag; return style; }
-                            next.Alpha = R;
+                            int A;
+                            if (q.Length != 2 || !int.TryParse(q, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out A)) { literal = tag; return style; }
+                            next.Alpha = A;
                         }
                         else
                         {

@@ -37,7 +37,8 @@ internal static class SignSetTextPatch
 
     private static void Postfix(Sign __instance, string __0)
     {
-        if (__instance == null || __0 == null) return;
+        // Like the vanilla method, nothing is stored where the ward refuses building.
+        if (__instance == null || __0 == null || !Ward.Allows(__instance.transform.position)) return;
         var zdo = ZdoAccess.Zdo(__instance);
         if (zdo == null) return;
         // Writes only when the stored value differs, so a matching save does not rewrite the

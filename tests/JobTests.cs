@@ -295,6 +295,10 @@ namespace Signwright.Tests
             // Exactly the limit is saved whole.
             Play("use", "type sign-line " + new string('s', 400), "click Save");
             Assert.Equal(new string('s', 400), Stored);
+
+            // A ward raised while editing refuses the save, as the game's own SetText does.
+            Play("use", "type sign-line warded", "ward on", "click Save");
+            Assert.Equal(new string('s', 400), Stored);
         }
 
         [Fact]

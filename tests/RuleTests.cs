@@ -32,6 +32,7 @@ namespace Signwright.Tests
             Assert.Equal(("ff8800", 0x80), (run.Color, run.Alpha));
             Assert.Null(Markup.Parse("<#f80><#000>a").Lines[0].Runs[0].Color);
             Assert.Equal("ff0000", Markup.Parse("<color=red>a").Lines[0].Runs[0].Color);
+            Assert.Equal("<#00000080>a", Markup.Write(Markup.Parse("<alpha=#80>a")));
             Assert.False(Markup.ParseHex("12345", out _, out _, out _, out _));
         }
 
