@@ -22,7 +22,7 @@ namespace Signwright
         public static void Patch(Harmony harmony)
         {
             // One prefix is shared by every button and key method patched below.
-            var deny = new HarmonyMethod(typeof(KeyGuard), "Deny");
+            var deny = new HarmonyMethod(typeof(KeyGuard), nameof(Deny));
 
             // ZInput is where the game's own buttons are asked about - it
             // handles more than one input device, so the Input class alone
@@ -50,12 +50,12 @@ namespace Signwright
                     TryQuietScroll(harmony, m);
                 }
                 // Scroll also has its own property, apart from GetAxis.
-                var zero = input.GetProperty("mouseScrollDelta")?.GetGetMethod();
-                if (zero != null) TryQuietScroll(harmony, zero);
+                var scrollGetter = input.GetProperty("mouseScrollDelta")?.GetGetMethod();
+                if (scrollGetter != null) TryQuietScroll(harmony, scrollGetter);
             }
 
             // The player takes no input of its own while the editor is open.
-            var pointer = new HarmonyMethod(typeof(KeyGuard), nameof(BlockTakeInput));
+            var block = new HarmonyMethod(typeof(KeyGuard), nameof(BlockTakeInput));
             foreach (string name in new[] { "Player", "PlayerController" })
             {
                 var player = AccessTools.TypeByName(name);
@@ -65,7 +65,7 @@ namespace Signwright
                     // Only a TakeInput that returns bool can be answered false by the prefix;
                     // anything else of that name is left alone.
                     if (m.Name != "TakeInput" || m.ReturnType != typeof(bool)) continue;
-                    try { harmony.Patch(m, prefix: pointer); }
+                    try { harmony.Patch(m, prefix: block); }
                     catch (Exception ex) { Plugin.Log?.LogWarning($"Could not block {name}.TakeInput: {ex.Message}"); }
                 }
             }
@@ -152,7 +152,7 @@ namespace Signwright
         /// The press that closes the editor arrives here, is queued for the
         /// editor, and reads as not pressed to whoever asked.
         /// </summary>
-        private static void SwallowCancel(System.Reflection.MethodBase __originalMethod,
+        private static void SwallowCancel(MethodBase __originalMethod,
             object[] __args, ref bool __result)
         {
             if (!SignEditor.Blocking || !__result) return;
