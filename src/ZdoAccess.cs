@@ -88,33 +88,32 @@ namespace Signwright
         {
             try
             {
-                Type priv = AccessTools.TypeByName("PrivateArea");
-                if (priv == null) return true; // no ward system, nothing to gate on
-                MethodInfo[] candidates = AccessTools.GetDeclaredMethods(priv)
+                Type privateArea = AccessTools.TypeByName("PrivateArea");
+                if (privateArea == null) return true; // no ward system, nothing to gate on
+                MethodInfo[] candidates = AccessTools.GetDeclaredMethods(privateArea)
                     .Where(m => m.Name == "CheckAccess" && m.IsStatic).ToArray();
                 // Pick the overload with a position first and the fewest parameters.
-                MethodInfo single = null;
+                MethodInfo method = null;
                 foreach (var m in candidates)
                 {
                     var ps = m.GetParameters();
                     if (ps.Length >= 1 && ps[0].ParameterType == typeof(Vector3))
                     {
-                        if (single == null || ps.Length < single.GetParameters().Length)
-                            single = m;
+                        if (method == null || ps.Length < method.GetParameters().Length)
+                            method = m;
                     }
                 }
-                if (single == null) return true; // no usable overload, fail open
+                if (method == null) return true; // no usable overload, fail open
 
-                var method = single;
-                object[] args = new object[method.GetParameters().Length];
-                ParameterInfo[] ps2 = method.GetParameters();
+                ParameterInfo[] parameters = method.GetParameters();
+                object[] args = new object[parameters.Length];
                 args[0] = position;
-                for (int i = 1; i < ps2.Length; i++)
+                for (int i = 1; i < parameters.Length; i++)
                 {
-                    if (ps2[i].ParameterType == typeof(float)) args[i] = 0f;
-                    else if (ps2[i].ParameterType == typeof(bool)) args[i] = false;
-                    else if (ps2[i].ParameterType.IsValueType)
-                        args[i] = Activator.CreateInstance(ps2[i].ParameterType);
+                    if (parameters[i].ParameterType == typeof(float)) args[i] = 0f;
+                    else if (parameters[i].ParameterType == typeof(bool)) args[i] = false;
+                    else if (parameters[i].ParameterType.IsValueType)
+                        args[i] = Activator.CreateInstance(parameters[i].ParameterType);
                 }
                 return (bool)method.Invoke(null, args);
             }
@@ -150,9 +149,9 @@ namespace Signwright
                 }
             }
             // The text input box used for editing signs.
-            Type admin = AccessTools.TypeByName("TextInput");
-            if (admin == null) return;
-            foreach (MethodInfo m in AccessTools.GetDeclaredMethods(admin))
+            Type textInput = AccessTools.TypeByName("TextInput");
+            if (textInput == null) return;
+            foreach (MethodInfo m in AccessTools.GetDeclaredMethods(textInput))
             {
                 if (m.Name != "RequestText") continue;
                 harmony.Patch(m, prefix: new HarmonyMethod(typeof(TextClamp), nameof(RequestPrefix)));
@@ -165,15 +164,13 @@ namespace Signwright
             try
             {
                 if (__args == null) return;
-                bool isAuthored = false;
+                bool writesText = false;
                 for (int i = 0; i < __args.Length; i++)
                 {
-                    string key = __args[i] as string;
-                    if (key != null && key == "text") { isAuthored = true; break; }
-                    int hash = __args[i] is int ? (int)__args[i] : 0;
-                    if (__args[i] is int && hash == ZdoAccess.TextHash) { isAuthored = true; break; }
+                    if (__args[i] as string == "text") { writesText = true; break; }
+                    if (__args[i] is int hash && hash == ZdoAccess.TextHash) { writesText = true; break; }
                 }
-                if (!isAuthored) return;
+                if (!writesText) return;
                 int limit = Plugin.Limit();
                 for (int i = __args.Length - 1; i >= 0; i--)
                 {
@@ -201,9 +198,7 @@ namespace Signwright
             int limit = Plugin.Limit();
             for (int i = 0; i < __args.Length; i++)
             {
-                object a = __args[i];
-                if (!(a is int)) continue;
-                int maxLen = (int)a;
+                if (!(__args[i] is int maxLen)) continue;
                 if (maxLen > 0 && maxLen < limit) __args[i] = limit;
             }
         }
