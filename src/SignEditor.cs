@@ -27,7 +27,7 @@ namespace Signwright
 
         private string _hex = "";
         private string _symbolQuery = "";
-        private string _scribe = "Thor";
+        private string _runeInput = "Thor";
         private string _markupDraft = "";
         private string _status = "";
         private Vector2 _tabScroll;
@@ -201,7 +201,7 @@ namespace Signwright
                 object east = current.GetType().GetProperty("buttonEast")?.GetValue(current, null);
                 if (east == null) return false;
                 object pressed = east.GetType().GetProperty("wasPressedThisFrame")?.GetValue(east, null);
-                return pressed is bool && (bool)pressed;
+                return pressed is bool down && down;
             }
             catch (Exception)
             {
@@ -236,9 +236,9 @@ namespace Signwright
             TrackUndo();
             if (_undo.Count == 0) { _status = "Nothing to undo."; return; }
             _redo.Add(Clone(_doc));
-            SignDoc b = _undo[_undo.Count - 1];
+            SignDoc doc = _undo[_undo.Count - 1];
             _undo.RemoveAt(_undo.Count - 1);
-            Restore(b);
+            Restore(doc);
             _status = "Undone.";
         }
 
@@ -334,25 +334,25 @@ namespace Signwright
         {
             if (_sign == null) return;
             // Escape steps back: first out of a stamp confirmation, then the editor.
-            Event k = Event.current;
-            if (k != null && k.type == EventType.KeyDown)
+            Event e = Event.current;
+            if (e != null && e.type == EventType.KeyDown)
             {
-                if (k.keyCode == KeyCode.Escape)
+                if (e.keyCode == KeyCode.Escape)
                 {
                     // The first Escape only closes a stamp confirmation.
-                    if (_pendingStamp >= 0) { _pendingStamp = -1; k.Use(); return; }
+                    if (_pendingStamp >= 0) { _pendingStamp = -1; e.Use(); return; }
                     Close(false);
-                    k.Use();
+                    e.Use();
                     return;
                 }
-                bool mod = k.control || k.command;
+                bool mod = e.control || e.command;
                 // Ctrl or Cmd with Z undoes; adding Shift redoes.
-                if (mod && k.keyCode == KeyCode.Z) { if (k.shift) Redo(); else Undo(); k.Use(); return; }
-                if (mod && k.keyCode == KeyCode.Y) { Redo(); k.Use(); return; }
+                if (mod && e.keyCode == KeyCode.Z) { if (e.shift) Redo(); else Undo(); e.Use(); return; }
+                if (mod && e.keyCode == KeyCode.Y) { Redo(); e.Use(); return; }
             }
             // Deferred edits run here, before layout, so the window is never rebuilt
             // while GUILayout still holds an open group.
-            if (k != null && k.type == EventType.Layout && _deferred.Count > 0)
+            if (e != null && e.type == EventType.Layout && _deferred.Count > 0)
             {
                 // Actions run from a copy, because an action may call Do again. Anything it queues
                 // runs on the next Layout event, not in this loop.
@@ -1078,9 +1078,9 @@ namespace Signwright
             GUILayout.Label("Type letters and press Carve. \"th\" becomes one rune. Carve replaces the words in the selected part.", _note);
             GUILayout.BeginHorizontal();
             GUI.SetNextControlName("rune-input");
-            _scribe = GUILayout.TextField(_scribe ?? "", _field, GUILayout.Height(26f));
-            Hint("rune-input", _scribe, "letters to carve");
-            if (GUILayout.Button("Carve", _btnSave, GUILayout.Width(90f), GUILayout.Height(26f))) CarveIntoPiece();
+            _runeInput = GUILayout.TextField(_runeInput ?? "", _field, GUILayout.Height(26f));
+            Hint("rune-input", _runeInput, "letters to carve");
+            if (GUILayout.Button("Carve", _btnSave, GUILayout.Width(90f), GUILayout.Height(26f))) CarveIntoPart();
             GUILayout.EndHorizontal();
             GUILayout.Space(6f);
             if (GUILayout.Button("Add my character's name on a new line", _btn, GUILayout.Height(26f))) Do(CarveMyName);
@@ -1113,7 +1113,7 @@ namespace Signwright
         {
             GUILayout.Space(4f);
             bool over = length > limit;
-            if (length > limit)
+            if (over)
                 GUILayout.Label("Too long to save: remove " + (length - limit) + " characters (colors and styles count too).", _warn);
             GUILayout.BeginHorizontal();
             GUI.enabled = !over;
@@ -1181,8 +1181,8 @@ namespace Signwright
             string name = string.IsNullOrEmpty(item.Name) ? item.Glyph : item.Name;
             if (string.IsNullOrEmpty(item.Glyph) || item.Glyph.Length != 1) return name;
             int code = item.Glyph[0];
-            bool hazard = code >= 0x2190 && code <= 0x27bf;
-            return hazard ? item.Glyph + "  " + name : name;
+            bool showGlyph = code >= 0x2190 && code <= 0x27bf;
+            return showGlyph ? item.Glyph + "  " + name : name;
         }
 
         private void ApplyChannels(Run run, int r, int g, int b, bool refreshHex)
@@ -1210,9 +1210,9 @@ namespace Signwright
             _status = stamp.Name + " stamp placed. Undo brings your old text back.";
         }
 
-        private void CarveIntoPiece()
+        private void CarveIntoPart()
         {
-            string words = Camp.CarveRunes(_scribe);
+            string words = Camp.CarveRunes(_runeInput);
             if (string.IsNullOrEmpty(words))
             {
                 _status = "Type letters to carve. th is one rune.";
